@@ -30,7 +30,7 @@ namespace CodeUP.Commom
         /// wait for more than 5000 bytes (send length plus reply length) therefore cannot be met.
         /// </summary>
         byte[] receive_buf = new byte[5000];
-        int reive_count = 0;
+        volatile int reive_count = 0;
         /// <summary>
         /// When true, the reply starts at index 0. When false, the first bytes received are the
         /// echoed command bytes, and the reply follows them.
