@@ -604,6 +604,40 @@ namespace CodeUP.Commom
         {
             System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument(); //Create an XML document object
             string path = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            if (System.IO.File.Exists(path))
+            {
+                xDoc.Load(path);
+            }
+            else
+            {
+                xDoc.AppendChild(xDoc.CreateElement("configuration"));
+            }
+            XmlNode appSettings = xDoc.DocumentElement.SelectSingleNode("appSettings");
+            if (appSettings == null)
+            {
+                appSettings = xDoc.DocumentElement.AppendChild(xDoc.CreateElement("appSettings"));
+            }
+            SetAppSetting(appSettings, "raudrate", model.raudrate.ToString());
+            SetAppSetting(appSettings, "parity", model.parity.ToString());
+            SetAppSetting(appSettings, "stopbits", model.stopbits.ToString());
+            SetAppSetting(appSettings, "databits", model.databits.ToString());
+            SetAppSetting(appSettings, "linesingle", model.linesingle.ToString());
+            xDoc.Save(path);
+        }
+
+        /// <summary>
+        /// Sets the value of the add element with this key, adding the element where it is missing.
+        /// </summary>
+        private static void SetAppSetting(XmlNode appSettings, string key, string value)
+        {
+            XmlElement add = (XmlElement)appSettings.SelectSingleNode("add[@key='" + key + "']");
+            if (add == null)
+            {
+                add = appSettings.OwnerDocument.CreateElement("add");
+                add.SetAttribute("key", key);
+                appSettings.AppendChild(add);
+            }
+            add.SetAttribute("value", value);
         }
     }
 
