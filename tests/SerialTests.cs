@@ -77,6 +77,12 @@ namespace CodeUP.Tests
             Assert.True(call.Wait(5000), "the call did not return within 5 s");
         }
 
+        static void TimesOut(Task call)
+        {
+            var e = Assert.Throws<AggregateException>(() => call.Wait(5000));
+            Assert.IsType<TimeoutException>(e.InnerException);
+        }
+
         [Fact]
         public void OpenPort_AppliesTheModel_ClosePortCloses()
         {
@@ -104,7 +110,7 @@ namespace CodeUP.Tests
         }
 
         [Fact]
-        public void SendReceiveByte_Direct_ReturnsOnceTheWholeReplyMatches()
+        public void SendReceiveByte_Direct_ReturnsOnceTheWholeReplyMatches_ElseTimesOut()
         {
             using (var device = new Device(direct))
             {
@@ -113,6 +119,9 @@ namespace CodeUP.Tests
                 Assert.False(call.Wait(300), "returned before the whole reply came");
                 device.Answer(new byte[0], false, 0xAA);
                 Returns(call);
+                call = Task.Run(() => device.port.sendReceiveByte(new byte[] { 0xA0, 0xA1 }, new byte[] { 0x55, 0xAA }, 300));
+                device.Answer(new byte[] { 0xA0, 0xA1 }, false, 0x55, 0xAB);
+                TimesOut(call);
             }
         }
 
@@ -141,7 +150,7 @@ namespace CodeUP.Tests
         }
 
         [Fact]
-        public void ReciveMsg_Direct_ReturnsTheReply()
+        public void ReciveMsg_Direct_ReturnsTheReply_ElseTimesOut()
         {
             using (var device = new Device(direct))
             {
@@ -149,6 +158,9 @@ namespace CodeUP.Tests
                 device.Answer(new byte[] { 0x01, 0x02, 0x03 }, false, 0x09, 0x08, 0x07, 0x06);
                 Returns(call);
                 Assert.Equal(new byte[] { 0x09, 0x08, 0x07, 0x06 }, call.Result);
+                call = Task.Run(() => device.port.ReciveMsg(new byte[] { 0x04 }, 2, 300));
+                device.Answer(new byte[] { 0x04 }, false, 0x05);
+                TimesOut(call);
             }
         }
 

@@ -142,16 +142,21 @@ namespace CodeUP.Commom
         {
             // SerialPort raises this on a worker thread. The wait loops in the send methods watch
             // reive_count, which only this handler advances.
-            int n = this.sp.BytesToRead; //n为接收字节长度  
-            if (n <= 0) return;
-            byte[] buf = new byte[n];
-            sp.Read(buf, 0, n); //串口读取
-            // Bytes are appended after reive_count. Once the buffer is full, the rest of the read
-            // is discarded.
-            for (int i = 0; i < n && reive_count < receive_buf.Length; i++)
+            // The lock keeps sendbyte's discard and reset from falling between the read and the
+            // append below.
+            lock (receive_buf)
             {
-                receive_buf[reive_count] = buf[i];
-                reive_count++;
+                int n = this.sp.BytesToRead; //n为接收字节长度  
+                if (n <= 0) return;
+                byte[] buf = new byte[n];
+                sp.Read(buf, 0, n); //串口读取
+                // Bytes are appended after reive_count. Once the buffer is full, the rest of the read
+                // is discarded.
+                for (int i = 0; i < n && reive_count < receive_buf.Length; i++)
+                {
+                    receive_buf[reive_count] = buf[i];
+                    reive_count++;
+                }
             }
         }
         #endregion
@@ -213,9 +218,13 @@ namespace CodeUP.Commom
         public void sendbyte(byte[] send)
         {
             System.Threading.Thread.Sleep(5);//毫秒
-            // Bytes still in the driver's input buffer are cleared before the command is written.
-            // Only data read after this point reaches receive_buf.
-            sp.DiscardInBuffer();
+            // Bytes still in the driver's input buffer are cleared before the command is written,
+            // and the count is reset with them. Only data read after this point reaches receive_buf.
+            lock (receive_buf)
+            {
+                sp.DiscardInBuffer();
+                reive_count = 0;
+            }
             if (this.isdoublesingle)
             {
                 sp.Write(send, 0, send.Count());
@@ -236,7 +245,11 @@ namespace CodeUP.Commom
         public void sendbyte(byte send)
         {
             System.Threading.Thread.Sleep(5);//毫秒
-            sp.DiscardInBuffer();
+            lock (receive_buf)
+            {
+                sp.DiscardInBuffer();
+                reive_count = 0;
+            }
             byte[] buf = new byte[1] { send };
             sp.Write(buf, 0, 1);
         }
@@ -254,10 +267,12 @@ namespace CodeUP.Commom
             // Disabling and then re-enabling restarts the timer with the new Interval.
             // System.Timers.Timer rejects an Interval of zero or less.
             timersend.Enabled = true;
+            int start = Environment.TickCount;
             if (this.isdoublesingle)
             {
                 while (reive_count < receive.Count())
                 {
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             else
@@ -266,11 +281,13 @@ namespace CodeUP.Commom
                 // receive_buf[3..4] with receive[0..1].
                 while (reive_count < receive.Count() + send.Count())
                 {
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
 
             // The comparison repeats until every expected byte matches, so a return means the full
-            // match was seen.
+            // match was seen. A reply that is short, or still differs once timeout ms have passed
+            // since the send, throws TimeoutException.
             while (b)
             {
                 b = false;
@@ -294,6 +311,7 @@ namespace CodeUP.Commom
                         }
                     }
                 }
+                if (b && Environment.TickCount - start >= timeout) throw new TimeoutException();
             }
         }
 
@@ -308,16 +326,19 @@ namespace CodeUP.Commom
             timersend.Enabled = false;
             timersend.Interval = timeout;
             timersend.Enabled = true;
+            int start = Environment.TickCount;
             if (this.isdoublesingle)
             {
                 while (reive_count < receive.Count())
                 {
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             else
             {
                 while (reive_count < receive.Count() + 1)
                 {
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
 
             }
@@ -344,6 +365,7 @@ namespace CodeUP.Commom
                         }
                     }
                 }
+                if (b && Environment.TickCount - start >= timeout) throw new TimeoutException();
             }
         }
         /// <summary>
@@ -357,18 +379,20 @@ namespace CodeUP.Commom
             timersend.Enabled = false;
             timersend.Interval = timeout;
             timersend.Enabled = true;
+            int start = Environment.TickCount;
 
             if (this.isdoublesingle)
             {
                 while (reive_count < 1)
                 {
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             else
             {
                 while (reive_count < send.Count() + 1)
                 {
-
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             while (b)
@@ -394,6 +418,7 @@ namespace CodeUP.Commom
                         }
                     }
                 }
+                if (b && Environment.TickCount - start >= timeout) throw new TimeoutException();
             }
         }
 
@@ -409,17 +434,19 @@ namespace CodeUP.Commom
             timersend.Enabled = false;
             timersend.Interval = timeout;
             timersend.Enabled = true;
+            int start = Environment.TickCount;
             if (this.isdoublesingle)
             {
                 while (reive_count < 1)
                 {
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             else
             {
                 while (reive_count < send.Count() + 1)
                 {
-
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             while (b)
@@ -445,6 +472,7 @@ namespace CodeUP.Commom
                         }
                     }
                 }
+                if (b && Environment.TickCount - start >= timeout) throw new TimeoutException();
             }
         }
 
@@ -463,18 +491,20 @@ namespace CodeUP.Commom
             timersend.Enabled = false;
             timersend.Interval = timeout;
             timersend.Enabled = true;
+            int start = Environment.TickCount;
 
             if (this.isdoublesingle)
             {
                 while (reive_count < 1)
                 {
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             else
             {
                 while (reive_count < 2)
                 {
-
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             while (b)
@@ -500,6 +530,7 @@ namespace CodeUP.Commom
                         }
                     }
                 }
+                if (b && Environment.TickCount - start >= timeout) throw new TimeoutException();
             }
         }
         #endregion
@@ -520,12 +551,13 @@ namespace CodeUP.Commom
             timersend.Enabled = false;
             timersend.Interval = timeout;
             timersend.Enabled = true;
+            int start = Environment.TickCount;
             byte[] receiveRes = new byte[relength];
             if (this.isdoublesingle)
             {
                 while (reive_count < relength)
                 {
-
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             else
@@ -534,7 +566,7 @@ namespace CodeUP.Commom
                 // receive_buf[4..9].
                 while (reive_count < send.Count() + relength)
                 {
-
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             if (this.isdoublesingle)
@@ -565,19 +597,20 @@ namespace CodeUP.Commom
             timersend.Enabled = false;
             timersend.Interval = timeout;
             timersend.Enabled = true;
+            int start = Environment.TickCount;
             byte[] receiveRes = new byte[relength];
             if (this.isdoublesingle)
             {
                 while (reive_count < relength)
                 {
-
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             else
             {
                 while (reive_count < 1 + relength)
                 {
-
+                    if (Environment.TickCount - start >= timeout) throw new TimeoutException();
                 }
             }
             if (this.isdoublesingle)
