@@ -133,7 +133,7 @@ namespace CodeUP.Commom
             this.sp.WriteTimeout = 1000;
             // A linesingle of 0 selects whole-array writes with the reply at offset 0. Any other
             // value selects one Write per byte, with the reply after the echoed bytes.
-            this.isdoublesingle = mode.linesingle == 0 ? true : false;
+            this.isdoublesingle = mode.linesingle == 0;
         }
         #endregion
 
