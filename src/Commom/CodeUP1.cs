@@ -295,7 +295,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = 0; i < receive.Count(); i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive[i]))
+                        if (receive_buf[i] != receive[i])
                         {
                             b = true;
                         }
@@ -305,7 +305,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = send.Count(); i < send.Count() + receive.Count(); i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive[i - send.Count()]))
+                        if (receive_buf[i] != receive[i - send.Count()])
                         {
                             b = true;
                         }
@@ -349,7 +349,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = 0; i < receive.Count(); i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive[i]))
+                        if (receive_buf[i] != receive[i])
                         {
                             b = true;
                         }
@@ -359,7 +359,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = 1; i < 1 + receive.Count(); i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive[i - 1]))
+                        if (receive_buf[i] != receive[i - 1])
                         {
                             b = true;
                         }
@@ -402,7 +402,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = 0; i < 1; i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive))
+                        if (receive_buf[i] != receive)
                         {
                             b = true;
                         }
@@ -412,7 +412,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = send.Count(); i < 1 + send.Count(); i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive))
+                        if (receive_buf[i] != receive)
                         {
                             b = true;
                         }
@@ -456,7 +456,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = 0; i < 1; i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive))
+                        if (receive_buf[i] != receive)
                         {
                             b = true;
                         }
@@ -466,7 +466,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = send.Count(); i < 1 + send.Count(); i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive))
+                        if (receive_buf[i] != receive)
                         {
                             b = true;
                         }
@@ -514,7 +514,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = 0; i < 1; i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive))
+                        if (receive_buf[i] != receive)
                         {
                             b = true;
                         }
@@ -524,7 +524,7 @@ namespace CodeUP.Commom
                 {
                     for (int i = 1; i < 2; i++)
                     {
-                        if (Convert.ToInt32(receive_buf[i]) != Convert.ToInt32(receive))
+                        if (receive_buf[i] != receive)
                         {
                             b = true;
                         }
